@@ -31,6 +31,7 @@ namespace FaceManagement
         {
             setting.read();
 
+            datasource = setting.mainip;
             database = setting.mainsc;
             username = setting.mainid;
             password = setting.mainpw;
@@ -141,7 +142,7 @@ namespace FaceManagement
             // SQL Server rejects; the error is caught and printed, and dresult gets no rows.
             if (wEPhotoOnly)
             {
-                 var path = "..\\..\\..\\..\\FRPictures\\";
+                 var path = "../../../../FRPictures/";
 
                 // get list of files from path:
                 foreach (var f in Directory.GetFiles(path, "*.jpg"))
