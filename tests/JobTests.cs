@@ -46,6 +46,7 @@ public class JobTests : IDisposable
     {
         stub.Kill();
         stub.WaitForExit();
+        Directory.Delete(root, true);
     }
 
     string Sql(string text, params string[] values)
