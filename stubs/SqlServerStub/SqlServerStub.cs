@@ -65,12 +65,11 @@ void Serve(TcpClient client)
                     db = new SqliteConnection("Data Source=" + file + ";Pooling=False");
                     db.Open();
                     db.CreateFunction("ISNUMERIC", (string v) => double.TryParse(v, NumberStyles.Any, CultureInfo.InvariantCulture, out _) ? 1 : 0);
-                    w.Write((byte)0xE3);
-                    w.Write((ushort)8);
-                    w.Write((byte)7);
-                    w.Write((byte)5);
-                    w.Write(collation);
-                    w.Write((byte)0);
+                    var env = new BinaryWriter(new MemoryStream());
+                    env.Write(new byte[] { 7, 5 });
+                    env.Write(collation);
+                    env.Write((byte)0);
+                    Token(w, 0xE3, env);
                     var ack = new BinaryWriter(new MemoryStream());
                     ack.Write(new byte[] { 1, 0x74, 0, 0, 4 });
                     Name(ack, "SqlServerStub");
