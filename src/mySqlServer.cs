@@ -41,8 +41,8 @@ namespace FaceManagement
         {
             myinit();
 
-            // "NONE" from the settings means no database; conn stays unopened, so callers that go
-            // on to query will fail.
+            // "NONE" from the settings means no database; conn stays unopened, and callers return
+            // without querying.
             if (database == "NONE")
             {
                 Console.WriteLine("No database defined");
@@ -92,18 +92,24 @@ namespace FaceManagement
             }
 
             dbConn();
+            if (conn == null) return;
 
-            using (SqlCommand cmd1 = new SqlCommand(getStringHR, conn))
+            try
             {
-                reader = cmd1.ExecuteReader();
-                while (reader.Read())
+                using (SqlCommand cmd1 = new SqlCommand(getStringHR, conn))
                 {
-                    result.Add(reader[0].ToString());
+                    reader = cmd1.ExecuteReader();
+                    while (reader.Read())
+                    {
+                        result.Add(reader[0].ToString());
+                    }
+
                 }
-
             }
-
-            dbClose();
+            finally
+            {
+                dbClose();
+            }
         }
 
         public void delXEmployee(string empid)
@@ -115,15 +121,21 @@ namespace FaceManagement
        
 
             dbConn();
+            if (conn == null) return;
 
-            using (SqlCommand cmd1 = new SqlCommand(getStringHR, conn))
+            try
             {
-                cmd1.Parameters.AddWithValue("@empid", empid ?? "");
-                cmd1.ExecuteNonQuery(); 
+                using (SqlCommand cmd1 = new SqlCommand(getStringHR, conn))
+                {
+                    cmd1.Parameters.AddWithValue("@empid", empid ?? "");
+                    cmd1.ExecuteNonQuery(); 
 
+                }
             }
-
-            dbClose();
+            finally
+            {
+                dbClose();
+            }
         }
 
         /// <summary>
@@ -187,6 +199,7 @@ namespace FaceManagement
             }
 
             dbConn();
+            if (conn == null) return;
 
 
             // The same struct value is reused for every row; each Add stores a copy, so earlier
@@ -262,15 +275,16 @@ namespace FaceManagement
                         dresult.Add(newedb);
                     }
 
-
-                    // The connection is closed only on success; an exception leaves it open.
-                    dbClose();
                 }
 
             }
             catch (Exception ex)
             {
                 Console.WriteLine("Error: " + ex.Message);
+            }
+            finally
+            {
+                dbClose();
             }
         }
     }

@@ -72,6 +72,7 @@ public class JobTests : IDisposable
         Process program = Start("FaceManagement.dll", args);
         string output = program.StandardOutput.ReadToEnd();
         program.WaitForExit();
+        Assert.Equal(0, program.ExitCode);
         return output;
     }
 
@@ -114,9 +115,11 @@ public class JobTests : IDisposable
     [Fact]
     public void DatabaseNoneIsNotQueried()
     {
-        string output = Run("NONE", "getEmpCardNo");
-        Assert.Contains("No database defined", output);
-        Assert.Contains("Error: ", output);
-        Assert.Empty(Rows(output));
+        foreach (string command in new[] { "getXEmployee", "delXEmployee", "getEmpCardNo" })
+        {
+            string output = Run("NONE", command);
+            Assert.Contains("No database defined", output);
+            Assert.Empty(Rows(output));
+        }
     }
 }
